@@ -8,6 +8,41 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
 namespace TiantianMoyu {
+internal static class Program {
+  internal static bool StartDesktop = false;   // 启动即进桌面模式（--desktop / --deskproof）
+  internal static int PickRequests = 0;        // 网页请求选音乐的次数（自检读）
+  static readonly object _logLock = new object();
+
+  [STAThread]
+  static void Main(string[] args) {
+    string flag = args.Length > 0 ? args[0] : "";
+    Log("start " + flag);
+    MusicCfg.Load();
+    if (flag == "--e2e") { E2E.Run(); return; }
+    if (flag == "--shot") { E2E.RunShot(); return; }
+    if (flag == "--deskproof") { StartDesktop = true; DeskProof.Run(); return; }
+    if (flag == "--btnproof") { BtnProof.Run(); return; }
+    if (flag == "--stoneproof") { StoneProof.Run(); return; }
+    if (flag == "--musicproof") { MusicProof.Run(); return; }
+    if (flag == "--pickproof") { PickProof.Run(); return; }
+    if (flag == "--desktop") StartDesktop = true;
+    // 只开一个：已经在跑就叫它出来，自己退出
+    IntPtr running = Native.FindWindow(null, "天天摸鱼");
+    if (running != IntPtr.Zero) {
+      Native.PostMessage(running, Native.WM_SHOW_TTMY, IntPtr.Zero, IntPtr.Zero);
+      Log("already running, WM_SHOW_TTMY sent to " + running);
+      return;
+    }
+    Application.EnableVisualStyles();
+    Application.Run(new ShellForm());
+  }
+
+  internal static void Log(string s) {
+    try { lock (_logLock) File.AppendAllText(License.PathOf("ttmy.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + s + "\n", new UTF8Encoding(false)); }
+    catch { }
+  }
+}
+
 internal static class MusicProof {
   static System.Windows.Forms.Timer _t;
   static int _step = 0;
