@@ -16,6 +16,7 @@ namespace TiantianMoyu
         bool _reallyExit;
         bool _fullscreen;
         FormWindowState _prevState;
+        Rectangle _prevBounds;     // 全屏前的窗口几何
         int _hotkeyId;
         string _hotkeyDesc = "";
         readonly string _wwwDir;
@@ -352,15 +353,27 @@ namespace TiantianMoyu
             UpdateTrayText();
         }
 
+        // A recreated handle (ShowInTaskbar does that) loses its hotkey: register it again.
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            if (_hotkeyId != 0) RegisterBossKey();
+        }
+        protected override void OnHandleDestroyed(EventArgs e)
+        {
+            Native.UnregisterHotKey(Handle, _hotkeyId);
+            base.OnHandleDestroyed(e);
+        }
+
         // 老板键：窗口藏起来 / 叫出来
         void ToggleBoss()
         {
             _bossHidden = !_bossHidden;
             if (_bossHidden)
             {
-                Visible = false;
                 // Taskbar visibility is only touched in window mode. Desktop mode leaves it alone.
                 if (!_desktopMode) ShowInTaskbar = false;
+                Visible = false;
             }
             else
             {
@@ -382,6 +395,7 @@ namespace TiantianMoyu
                 // The window state is saved before Bounds is overwritten with the screen
                 // rectangle.
                 _prevState = WindowState;
+                _prevBounds = Bounds;
                 var screen = Screen.FromHandle(Handle).Bounds;
                 TopMost = true;
                 Bounds = screen;
@@ -389,6 +403,7 @@ namespace TiantianMoyu
             }
             else
             {
+                Bounds = _prevBounds;
                 WindowState = _prevState == FormWindowState.Maximized
                     ? FormWindowState.Maximized : FormWindowState.Normal;
             }
@@ -518,7 +533,7 @@ namespace TiantianMoyu
                 Native.SetWL(Handle, Native.GWL_EXSTYLE, ex);
                 Activate();
                 NotifyHide(false);             // 变回来时让页面把时钟追平
-                Program.Log("desktop mode OFF bounds=" + Bounds);
+                Program.Log("desktop mode OFF bounds=" + Bounds + " topMost=" + TopMost);
             }
             if (_menuDesktop != null)
             {

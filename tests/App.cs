@@ -82,6 +82,8 @@ public sealed class App : IDisposable
     // A normal start: waits for the page, then for the window to be up.
     public static App StartMain(params string[] args)
     {
+        // a fresh browser profile: the page starts as a new user sees it (3 fish, sound on, 5 stones)
+        Assert.True(Until(() => { try { if (Directory.Exists(FilePath("userdata"))) Directory.Delete(FilePath("userdata"), true); return true; } catch (IOException) { return false; } }, 10));
         var a = new App(args);
         Assert.True(a.WaitLog("NavigationCompleted success=True", 40), a.Log);
         Thread.Sleep(1500);
@@ -113,7 +115,8 @@ public sealed class App : IDisposable
 
     public bool Exited(int seconds) { return Proc.WaitForExit(seconds * 1000); }
 
-    // A self-test's result file, once the program has ended.
+    // A self-test's result file, once the program has ended (Mono may take ~40 s to end a process whose
+    // tray icon is still up: its finalizer waits for the stopped UI thread).
     public static string RunProof(string flag, string resultFile, int seconds)
     {
         File.Delete(FilePath(resultFile));
@@ -127,18 +130,45 @@ public sealed class App : IDisposable
     // The main window's geometry from xwininfo: x, y, width, height, and whether it is mapped.
     public static int[] Window(out bool viewable)
     {
-        string id = Sh("xdotool search --name '^天天摸鱼$' | head -1").Trim();
-        string info = Sh("xwininfo -id " + id);
+        string info = Sh("xwininfo -name 天天摸鱼");
         viewable = info.Contains("IsViewable");
         Func<string, int> v = k => int.Parse(info.Split('\n').First(l => l.Trim().StartsWith(k)).Split(':')[1].Trim());
         return new[] { v("Absolute upper-left X"), v("Absolute upper-left Y"), v("Width"), v("Height") };
     }
 
-    // Tray menu: right click on the icon (trayer's top-right corner), then the n-th enabled item by keyboard.
-    public static void Tray(int n, string then = "")
+    // Tray menu: right click on the icon (trayer's top-right corner), then a click on the n-th item (1 = first,
+    // separators not counted); the menu opens below the icon, 24.5 px an item, 6.5 px a separator.
+    static readonly int[] TrayItemY = { 27, 51, 82, 107, 132, 156, 181, 205, 229, 260, 291 };
+    public static void Tray(int n)
     {
-        Sh("xdotool mousemove 1907 13 click 3; sleep 0.6; xdotool key " + string.Concat(Enumerable.Repeat("Down ", n)) + (then == "" ? "Return" : then));
+        Sh("xdotool mousemove 1907 13 click 3; sleep 1.2; xdotool mousemove 1800 " + TrayItemY[n - 1] + " click 1");
         Thread.Sleep(800);
+    }
+
+    // The music submenu (tray item 10): 1 current title, 2 load, 3 play/pause, 4-7 volume 25..100, 8 remove.
+    static readonly int[] MusicItemY = { 262, 286, 311, 342, 367, 391, 416, 447 };
+    public static void MusicMenu(int n)
+    {
+        Sh("xdotool mousemove 1907 13 click 3; sleep 1.2; xdotool mousemove 1800 260; sleep 1; xdotool mousemove 1780 " + MusicItemY[n - 1] + " click 1");
+        Thread.Sleep(800);
+    }
+
+    // Types into a dialog. With no window manager here, focus is moved as one would: away, then onto the dialog.
+    public static void Type(string title, string text)
+    {
+        Assert.True(Until(() => Sh("xwininfo -root -tree").Contains("\"" + title + "\""), 10), title + " not shown");
+        string win = Sh("xwininfo -root -tree | grep '\"" + title + "\"' | head -1 | awk '{print $1}'").Trim();
+        Sh("xdotool windowfocus $(xwininfo -name panel | awk '/Window id/{print $4}'); sleep 0.2; xdotool windowfocus " + win
+            + "; sleep 0.3; xdotool type --delay 30 '" + text + "'; xdotool key Return");
+        Thread.Sleep(800);
+    }
+
+    // Clicks a point of the page (the window is at 269,151 after a normal start) or an element's centre.
+    public static void Click(int x, int y) { Sh("xdotool mousemove " + (269 + x) + " " + (151 + y) + " click 1"); Thread.Sleep(300); }
+    public void Click(string id)
+    {
+        string[] c = Eval("(function(r){return [Math.round(r.left+r.width/2),Math.round(r.top+r.height/2)]})(document.getElementById('" + id + "').getBoundingClientRect())").Trim('[', ']').Split(',');
+        Click(int.Parse(c[0]), int.Parse(c[1]));
     }
 
     // Evaluates a script in the page over chromium's DevTools port and returns JSON.stringify of its value.
@@ -170,8 +200,7 @@ public sealed class App : IDisposable
 
     public void Dispose()
     {
-        // a killed program can't end its chromium itself: end the children first
-        if (!Proc.HasExited) Sh("pkill -KILL -P " + Proc.Id);
+        // chromium ends with the program (its launcher waits on a pipe that closes when the program dies)
         try { if (!Proc.HasExited) Proc.Kill(); Proc.WaitForExit(); } catch { }
         Thread.Sleep(500);
     }
