@@ -177,6 +177,7 @@ public class Jobs
         {
             App.Tray(1); // 贴到桌面（背景）
             Assert.True(a.WaitLog("desktop mode ON workerW=NO-degraded", 5));
+            Assert.Contains("\"没找到桌面层，已退化为置底窗口。右键托盘可变回普通窗口。\"", Tree()); // the balloon
             string down = a.Eval("__shellInputStats().down");
             // another window in front, a click held as a person does: the input bridge passes it on
             App.Sh("xdotool windowfocus $(xwininfo -name panel | awk '/Window id/{print $4}') sleep 0.5 mousemove 869 551 mousedown 1 sleep 0.15 mouseup 1");
