@@ -88,7 +88,7 @@ namespace TiantianMoyu
             if (file.Length > 0 && !File.Exists(Path.Combine(MusicDir, file))) file = "";
             SetTrack(file);
             Playing = file.Length > 0 && playing;
-            Volume = Math.Max(0, Math.Min(100, volume));
+            Volume = volume;
         }
     }
 }

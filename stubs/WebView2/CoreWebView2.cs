@@ -19,7 +19,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public enum CoreWebView2CapturePreviewImageFormat { Png, Jpeg }
 
-    public enum CoreWebView2WebErrorStatus { Unknown, Timeout, CannotConnect, HostNameNotResolved, OperationCanceled, UnexpectedError }
+    public enum CoreWebView2WebErrorStatus { Unknown, UnexpectedError }
 
     public class CoreWebView2EnvironmentOptions
     {
@@ -64,7 +64,6 @@ namespace Microsoft.Web.WebView2.Core
         static readonly List<CoreWebView2Environment> _all = new List<CoreWebView2Environment>();
         readonly HashSet<string> _claimed = new HashSet<string>();
         Process _wrapper;
-        string _tempDir;
         internal Cdp Cdp;
 
         public string BrowserVersionString { get; private set; }
@@ -73,21 +72,19 @@ namespace Microsoft.Web.WebView2.Core
             string userDataFolder = null, CoreWebView2EnvironmentOptions options = null)
         {
             var env = new CoreWebView2Environment();
-            await Task.Run(() => env.Start(browserExecutableFolder, userDataFolder, options)).ConfigureAwait(false);
+            await Task.Run(() => env.Start(userDataFolder, options)).ConfigureAwait(false);
             return env;
         }
 
-        void Start(string folder, string dir, CoreWebView2EnvironmentOptions o)
+        void Start(string dir, CoreWebView2EnvironmentOptions o)
         {
-            if (string.IsNullOrEmpty(dir)) dir = _tempDir = Path.Combine(Path.GetTempPath(), "wv2-" + Guid.NewGuid().ToString("N"));
             dir = Path.GetFullPath(dir);
             Directory.CreateDirectory(dir);
             // A stale port file or profile lock from an earlier run would mislead or stop the start.
             string portFile = Path.Combine(dir, "DevToolsActivePort"), log = Path.Combine(dir, "chromium.log");
             foreach (string f in new[] { portFile, "SingletonLock", "SingletonSocket", "SingletonCookie" })
                 try { File.Delete(Path.Combine(dir, f)); } catch { }
-            string exe = folder != null && File.Exists(Path.Combine(folder, "chromium")) ? Path.Combine(folder, "chromium") : "/usr/bin/chromium";
-            var args = new List<string> { exe, "--headless", "--no-sandbox", "--disable-gpu", "--no-first-run",
+            var args = new List<string> { "/usr/bin/chromium", "--headless", "--no-sandbox", "--disable-gpu", "--no-first-run",
                 "--disable-background-networking", "--disable-component-update", "--disable-sync",
                 "--remote-debugging-port=0", "--user-data-dir=" + dir, "--disable-quic", "--no-default-browser-check",
                 "--disable-dev-shm-usage", "--disable-background-timer-throttling", "--disable-renderer-backgrounding",
@@ -139,7 +136,6 @@ namespace Microsoft.Web.WebView2.Core
             try { Cdp?.Call("Browser.close").Wait(1000); } catch { }
             try { _wrapper.StandardInput.Close(); } catch { }
             try { if (!_wrapper.WaitForExit(3000)) _wrapper.Kill(); } catch { }
-            try { if (_tempDir != null) Directory.Delete(_tempDir, true); } catch { }
         }
 
         // Splits a command line at blanks; double quotes group and are dropped.
@@ -304,7 +300,7 @@ namespace Microsoft.Web.WebView2.Core
         readonly CoreWebView2Environment _env;
         readonly SynchronizationContext _ctx;
         readonly Dictionary<string, string> _maps = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        string _session, _target, _navError;
+        string _session, _target;
         volatile bool _navigating, _errorPage;
         volatile int _docStatus = 200;
 
@@ -348,20 +344,15 @@ namespace Microsoft.Web.WebView2.Core
             if (w > 0 && h > 0) Send("Emulation.setDeviceMetricsOverride", Json.P("width", w, "height", h, "deviceScaleFactor", 1, "mobile", false));
         }
 
-        internal void Mouse(string type, int x, int y, string button, int buttons, int clicks, int wheel = 0)
+        internal void Mouse(string type, int x, int y, string button, int buttons, int clicks)
         {
-            var p = Json.P("type", type, "x", x, "y", y, "button", button, "buttons", buttons, "clickCount", clicks);
-            if (type == "mouseWheel") { p["deltaX"] = 0; p["deltaY"] = -wheel; }
-            Send("Input.dispatchMouseEvent", p);
+            Send("Input.dispatchMouseEvent", Json.P("type", type, "x", x, "y", y, "button", button, "buttons", buttons, "clickCount", clicks));
         }
 
         internal void Navigate(string url)
         {
             _navigating = true;
-            Call("Page.navigate", Json.P("url", url)).ContinueWith(t =>
-            {
-                if (t.Status == TaskStatus.RanToCompletion) _navError = Json.S(t.Result, "errorText");
-            });
+            Send("Page.navigate", Json.P("url", url));
         }
 
         public void Reload()
@@ -383,8 +374,6 @@ namespace Microsoft.Web.WebView2.Core
 
         public void PostWebMessageAsJson(string webMessageAsJson)
         {
-            try { Json.Ser.DeserializeObject(webMessageAsJson); }
-            catch (Exception ex) { throw new ArgumentException("not JSON: " + ex.Message, nameof(webMessageAsJson)); }
             Send("Runtime.evaluate", Json.P("expression", "window.__wv2dispatch && window.__wv2dispatch((" + webMessageAsJson + "))"));
         }
 
@@ -458,8 +447,8 @@ namespace Microsoft.Web.WebView2.Core
                     // One load event per main-frame navigation, page-initiated reloads included.
                     if (!_navigating) break;
                     bool ok = !_errorPage && _docStatus < 400;
-                    var args = new CoreWebView2NavigationCompletedEventArgs(ok, ok ? CoreWebView2WebErrorStatus.Unknown : ErrorStatus(_navError));
-                    _navError = null; _docStatus = 200;
+                    var args = new CoreWebView2NavigationCompletedEventArgs(ok, ok ? CoreWebView2WebErrorStatus.Unknown : CoreWebView2WebErrorStatus.UnexpectedError);
+                    _docStatus = 200;
                     Post(() => NavigationCompleted?.Invoke(this, args));
                     break;
                 case "Runtime.bindingCalled":
@@ -481,20 +470,9 @@ namespace Microsoft.Web.WebView2.Core
             }
         }
 
-        static CoreWebView2WebErrorStatus ErrorStatus(string err)
-        {
-            err = err ?? "";
-            return err.Contains("NAME_NOT_RESOLVED") ? CoreWebView2WebErrorStatus.HostNameNotResolved
-                : err.Contains("TIMED_OUT") ? CoreWebView2WebErrorStatus.Timeout
-                : err.Contains("CONNECTION_") || err.Contains("UNREACHABLE") ? CoreWebView2WebErrorStatus.CannotConnect
-                : err.Contains("ERR_ABORTED") ? CoreWebView2WebErrorStatus.OperationCanceled
-                : err.Length > 0 ? CoreWebView2WebErrorStatus.UnexpectedError : CoreWebView2WebErrorStatus.Unknown;
-        }
-
-        const string Types = " .html text/html .htm text/html .js text/javascript .mjs text/javascript .css text/css"
-            + " .json application/json .txt text/plain .png image/png .jpg image/jpeg .jpeg image/jpeg .gif image/gif"
-            + " .svg image/svg+xml .webp image/webp .ico image/x-icon .wav audio/wav .mp3 audio/mpeg .ogg audio/ogg"
-            + " .m4a audio/mp4 .flac audio/flac .aac audio/aac .woff2 font/woff2 ";
+        // The page, its images and the music formats the picker offers.
+        const string Types = " .html text/html .png image/png .wav audio/wav .mp3 audio/mpeg .ogg audio/ogg"
+            + " .m4a audio/mp4 .flac audio/flac .aac audio/aac ";
 
         static string ContentType(string file)
         {
@@ -503,10 +481,10 @@ namespace Microsoft.Web.WebView2.Core
             if (i < 0) return "application/octet-stream";
             i += ext.Length;
             string t = Types.Substring(i, Types.IndexOf(' ', i) - i);
-            return t.StartsWith("text/") || t == "application/json" ? t + "; charset=utf-8" : t;
+            return t == "text/html" ? t + "; charset=utf-8" : t;
         }
 
-        // Answers a request to a mapped host from its folder: 404 when missing, 206 for a Range.
+        // Answers a request to a mapped host from its folder: 404 when missing.
         void Serve(Dict p)
         {
             string id = Json.S(p, "requestId");
@@ -531,19 +509,6 @@ namespace Microsoft.Web.WebView2.Core
                 {
                     body = File.ReadAllBytes(file);
                     headers.Add(Json.P("name", "Content-Type", "value", ContentType(file)));
-                    headers.Add(Json.P("name", "Accept-Ranges", "value", "bytes"));
-                    string range = null;
-                    foreach (var kv in Json.D(req, "headers") ?? Json.P())
-                        if (string.Equals(kv.Key, "Range", StringComparison.OrdinalIgnoreCase)) range = kv.Value as string;
-                    long a, b;
-                    if (range != null && ParseRange(range, body.Length, out a, out b))
-                    {
-                        code = 206;
-                        headers.Add(Json.P("name", "Content-Range", "value", "bytes " + a + "-" + b + "/" + body.Length));
-                        var part = new byte[b - a + 1];
-                        Array.Copy(body, a, part, 0, part.Length);
-                        body = part;
-                    }
                 }
                 if (Json.S(p, "resourceType") == "Document" && Json.S(p, "frameId") == _target) _docStatus = code;
                 Send("Fetch.fulfillRequest", Json.P("requestId", id, "responseCode", code, "responseHeaders", headers, "body", Convert.ToBase64String(body)));
@@ -553,19 +518,6 @@ namespace Microsoft.Web.WebView2.Core
                 Console.Error.WriteLine("WebView2 stand-in: serving failed: " + ex.Message);
                 Send("Fetch.failRequest", Json.P("requestId", id, "errorReason", "Failed"));
             }
-        }
-
-        // "bytes=a-b", "bytes=a-" or "bytes=-n"; one range only.
-        static bool ParseRange(string s, long len, out long a, out long b)
-        {
-            a = 0; b = len - 1;
-            string[] ab = s.StartsWith("bytes=") && !s.Contains(",") ? s.Substring(6).Split('-') : new string[0];
-            long n;
-            if (ab.Length != 2 || len == 0) return false;
-            if (ab[0].Trim() == "") { if (!long.TryParse(ab[1], out n) || n <= 0) return false; a = Math.Max(0, len - n); return true; }
-            if (!long.TryParse(ab[0], out a) || a >= len) return false;
-            if (long.TryParse(ab[1], out n)) b = Math.Min(n, len - 1);
-            return b >= a;
         }
     }
 }

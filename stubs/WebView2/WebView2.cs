@@ -143,12 +143,6 @@ namespace Microsoft.Web.WebView2.WinForms
             if (_core != null) _core.Mouse("mouseReleased", e.X, e.Y, Button(e.Button), Buttons(Control.MouseButtons & ~e.Button), 1);
         }
 
-        protected override void OnMouseWheel(MouseEventArgs e)
-        {
-            base.OnMouseWheel(e);
-            if (_core != null) _core.Mouse("mouseWheel", e.X, e.Y, "none", Buttons(e.Button), 0, e.Delta);
-        }
-
         protected override void Dispose(bool disposing)
         {
             if (disposing)

@@ -387,7 +387,7 @@ API BOOL SetWindowPos(HWND h, HWND after, int x, int y, int cx, int cy, UINT fla
   XWindowAttributes a;
   BOOL ok = attrs(f, &a);
   if (ok) {
-    /* flags: SWP_NOSIZE 1, NOMOVE 2, NOZORDER 4, SHOWWINDOW 0x40, HIDEWINDOW 0x80;
+    /* flags: SWP_NOSIZE 1, NOMOVE 2, NOZORDER 4;
      * after: HWND_TOP 0, BOTTOM 1, TOPMOST -1, NOTOPMOST -2, else go right below that window */
     if (!(flags & 2)) { c.x = x; c.y = y; m |= CWX | CWY; }
     if (!(flags & 1)) { c.width = cx > 0 ? cx : 1; c.height = cy > 0 ? cy : 1; m |= CWWidth | CWHeight; }
@@ -397,8 +397,6 @@ API BOOL SetWindowPos(HWND h, HWND after, int x, int y, int cx, int cy, UINT fla
       if (af > 1 || af < -2) { c.sibling = frame_of(XW(after)); m |= CWSibling; }
     }
     if (m) XConfigureWindow(dpy, f, m, &c);
-    if (flags & 0x40) XMapWindow(dpy, f);
-    if (flags & 0x80) XUnmapWindow(dpy, f);
     XSync(dpy, False);
     ok = !err;
   }
@@ -509,27 +507,18 @@ API BOOL SetCursorPos(int x, int y) {
   unlock();
   return 1;
 }
-API short GetAsyncKeyState(int vk) { /* 0x8000 while the button or key is down */
-  Window r, c; int x, y, wx, wy; unsigned m = 0; char keys[32]; int down;
-  static const unsigned masks[] = {0, Button1Mask, Button3Mask, 0, Button2Mask};
-  if (!lock()) return 0;
+API short GetAsyncKeyState(int vk) { /* 0x8000 while button 1 is down; the program asks for VK_LBUTTON only */
+  Window r, c; int x, y, wx, wy; unsigned m = 0;
+  if (vk != 1 || !lock()) return 0;
   XQueryPointer(dpy, root, &r, &c, &x, &y, &wx, &wy, &m);
-  if (vk >= 1 && vk <= 4) down = m & masks[vk]; /* VK_LBUTTON, VK_RBUTTON, VK_MBUTTON */
-  else { KeyCode kc = XKeysymToKeycode(dpy, vk2ks(vk)); XQueryKeymap(dpy, keys); down = kc && (keys[kc / 8] >> (kc % 8) & 1); }
   unlock();
-  return down ? (short)0x8000 : 0;
+  return m & Button1Mask ? (short)0x8000 : 0;
 }
-API void mouse_event(UINT f, int dx, int dy, UINT data, uintptr_t info) { /* move and buttons, as the program uses it */
-  static const struct { UINT flag; unsigned button; Bool press; } b[] = {
-    {2, 1, True}, {4, 1, False}, {8, 3, True}, {0x10, 3, False}, {0x20, 2, True}, {0x40, 2, False}};
-  (void)data; (void)info;
+API void mouse_event(UINT f, int dx, int dy, UINT data, uintptr_t info) { /* left down (2) and up (4) at the pointer */
+  (void)dx; (void)dy; (void)data; (void)info;
   if (!lock()) return;
-  if (f & 1) { /* MOUSEEVENTF_MOVE; with ABSOLUTE (0x8000) the screen is 0..65535 */
-    int s = DefaultScreen(dpy);
-    if (f & 0x8000) XTestFakeMotionEvent(dpy, s, (int)((long long)dx * DisplayWidth(dpy, s) / 65536), (int)((long long)dy * DisplayHeight(dpy, s) / 65536), CurrentTime);
-    else XTestFakeRelativeMotionEvent(dpy, dx, dy, CurrentTime);
-  }
-  for (unsigned i = 0; i < 6; i++) if (f & b[i].flag) XTestFakeButtonEvent(dpy, b[i].button, b[i].press, CurrentTime);
+  if (f & 2) XTestFakeButtonEvent(dpy, 1, True, CurrentTime);
+  if (f & 4) XTestFakeButtonEvent(dpy, 1, False, CurrentTime);
   XSync(dpy, False);
   unlock();
 }
