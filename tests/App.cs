@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.WebSockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
 using Xunit;
@@ -137,19 +138,28 @@ public sealed class App : IDisposable
     }
 
     // Tray menu: right click on the icon (trayer's top-right corner), then a click on the n-th item (1 = first,
-    // separators not counted); the menu opens below the icon, 24.5 px an item, 6.5 px a separator.
-    static readonly int[] TrayItemY = { 27, 51, 82, 107, 132, 156, 181, 205, 229, 260, 291 };
+    // separators not counted). The menu opens below the icon, at y = 13; its item height depends on the font and
+    // is read off the menu's window: 2 px of border and padding above and below, 7 px a separator.
+    static readonly int[] TraySeps = { 2, 9, 10 }; // the items that a separator follows
+    static int ItemY(int top, int h, int n, int[] seps) { return top + 2 + (n - 1) * h + 7 * seps.Count(s => s < n) + h / 2; }
+    static int OpenTray()
+    {
+        Sh("xdotool mousemove 1907 13 click 3; sleep 1.2");
+        int height = int.Parse(Regex.Match(Sh("xwininfo -root -tree"), @"x(\d+)\+\d+\+13\s").Groups[1].Value);
+        return (height - 4 - 7 * TraySeps.Length) / 11;
+    }
     public static void Tray(int n)
     {
-        Sh("xdotool mousemove 1907 13 click 3; sleep 1.2; xdotool mousemove 1800 " + TrayItemY[n - 1] + " click 1");
+        Sh("xdotool mousemove 1800 " + ItemY(13, OpenTray(), n, TraySeps) + " click 1");
         Thread.Sleep(800);
     }
 
-    // The music submenu (tray item 10): 1 current title, 2 load, 3 play/pause, 4-7 volume 25..100, 8 remove.
-    static readonly int[] MusicItemY = { 262, 286, 311, 342, 367, 391, 416, 447 };
+    // The music submenu (tray item 10), opening level with it: 1 current title, 2 load, 3 play/pause,
+    // 4-7 volume 25..100, 8 remove.
     public static void MusicMenu(int n)
     {
-        Sh("xdotool mousemove 1907 13 click 3; sleep 1.2; xdotool mousemove 1800 260; sleep 1; xdotool mousemove 1780 " + MusicItemY[n - 1] + " click 1");
+        int h = OpenTray(), y = ItemY(13, h, 10, TraySeps);
+        Sh("xdotool mousemove 1800 " + y + "; sleep 1; xdotool mousemove 1780 " + ItemY(y - h / 2, h, n, new[] { 3, 7 }) + " click 1");
         Thread.Sleep(800);
     }
 

@@ -162,6 +162,7 @@ public class Jobs
             Assert.Contains("snd=0", a.Eval("__btnDebug()"));
             App.Click(W - 33, 33);
             Assert.Contains("snd=1", a.Eval("__btnDebug()"));
+            a.Eval("TTMY_HOST.DRIFT.items.length=0"); // a click on a leaf only nudges it
             App.Click(500, 500);
             Assert.Equal("0", a.Eval("__musicDebug().sndDrop")); // the click sound is off by default
             App.Tray(7); // 点水面出声
