@@ -219,6 +219,10 @@ namespace TiantianMoyu
                 ContextMenuStrip = menu,
             };
             _tray.DoubleClick += (s, e) => ToggleBoss();
+            // OnFormClosing hides the icon. Without this, an Environment.Exit off the UI thread
+            // (the picker self-test) finalizes the icon, and under Mono that waits for X events
+            // that only the busy UI thread reads, so the process may not end.
+            GC.SuppressFinalize(_tray);
         }
 
         // 音乐菜单：按当前状态重建
