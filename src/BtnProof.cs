@@ -307,7 +307,7 @@ namespace TiantianMoyu
                     _out.Append("physicalMouse snd=" + _physSnd + " mus=" + _physMus
                         + " (a host window may grab foreground between clicks; --deskproof covers the sampling leg)\n");
                     _out.Append("hit=" + hit + " snd=" + snd + " mus=" + mus + " shell=" + shell + " err=" + err + "\n");
-                    _out.Append((hit && snd && mus && shell && err) ? "ALL CHECKS PASS" : "CHECKS FAILED");
+                    _out.Append((hit && snd && mus && shell && err) ? "ALL CHECKS PASS\n" : "CHECKS FAILED\n");
                     // Restore the initial sound state through the page.
                     try
                     {

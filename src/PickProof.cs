@@ -48,7 +48,7 @@ namespace TiantianMoyu
                     if (mi == null) { _out.Append("PickMusic method missing\n"); return; }
                     // The picker closes only when the probe posts WM_CLOSE to it.
                     mi.Invoke(f, null);   // returns after the picker WM_CLOSE
-                    _out.Append("picker closed after WM_CLOSE\n");
+                    lock (_out) _out.Append("picker closed after WM_CLOSE\n");
                 }
                 catch (Exception ex) { _out.Append("picker ERROR " + ex.Message + "\n"); }
             }));
@@ -114,11 +114,15 @@ namespace TiantianMoyu
 
                 Native.PostMessage(found, 0x10 /*WM_CLOSE*/, IntPtr.Zero, IntPtr.Zero);
             }
-            _out.Append("visible=" + visible + " foreground=" + foreground + " top=" + isTop + " onPrimary=" + onPrimary + " shot=" + shot + "\n");
-            // Foreground is only reported and does not decide pass or fail.
-            _out.Append((visible && isTop && shot && onPrimary) ? "ALL CHECKS PASS" : "CHECKS FAILED");
-            try { File.WriteAllText(License.PathOf("pickproof-result.txt"), _out.ToString(), new UTF8Encoding(false)); }
-            catch { }
+            // The UI thread appends once the picker has closed, so the report is finished under a lock.
+            lock (_out)
+            {
+                _out.Append("visible=" + visible + " foreground=" + foreground + " top=" + isTop + " onPrimary=" + onPrimary + " shot=" + shot + "\n");
+                // Foreground is only reported and does not decide pass or fail.
+                _out.Append((visible && isTop && shot && onPrimary) ? "ALL CHECKS PASS" : "CHECKS FAILED");
+                try { File.WriteAllText(License.PathOf("pickproof-result.txt"), _out.ToString(), new UTF8Encoding(false)); }
+                catch { }
+            }
             Thread.Sleep(300);
             // The exit code is always 0, so only the file tells pass from fail.
             Environment.Exit(0);

@@ -408,6 +408,7 @@ namespace TiantianMoyu
             else
             {
                 Bounds = _prevBounds;
+                TopMost = _topPref;            // 全屏时强制置顶，退出后还原用户的置顶偏好
                 WindowState = _prevState == FormWindowState.Maximized
                     ? FormWindowState.Maximized : FormWindowState.Normal;
             }
