@@ -116,8 +116,7 @@ public sealed class App : IDisposable
 
     public bool Exited(int seconds) { return Proc.WaitForExit(seconds * 1000); }
 
-    // A self-test's result file, once the program has ended (Mono may take ~40 s to end a process whose
-    // tray icon is still up: its finalizer waits for the stopped UI thread).
+    // A self-test's result file, once the program has ended.
     public static string RunProof(string flag, string resultFile, int seconds)
     {
         File.Delete(FilePath(resultFile));
