@@ -35,7 +35,7 @@ namespace TiantianMoyu
             // The picker call below blocks the UI thread until the picker closes, so the probe
             // must run on its own thread. It is a background thread so it never keeps the process
             // alive.
-            var worker = new Thread(delegate() { Probe(); }) { IsBackground = true };
+            var worker = new Thread(delegate() { Probe(f); }) { IsBackground = true };
             worker.Start();
             f.BeginInvoke((Action)(delegate()
             {
@@ -54,10 +54,10 @@ namespace TiantianMoyu
             }));
         }
 
-        static void Probe()
+        static void Probe(ShellForm f)
         {
             // If the picker takes longer than this to open, the probe reports NOT FOUND.
-            Thread.Sleep(1800);   // give the picker a moment to create its window
+            Thread.Sleep(8000);   // give the picker a moment to create its window
             IntPtr found = IntPtr.Zero;
             Native.EnumWindows(delegate(IntPtr h, IntPtr l)
             {
@@ -124,8 +124,10 @@ namespace TiantianMoyu
                 catch { }
             }
             Thread.Sleep(300);
-            // The exit code is always 0, so only the file tells pass from fail.
-            Environment.Exit(0);
+            // The exit code is always 0, so only the file tells pass from fail. The process ends on the UI
+            // thread: ended from here, Mono stops the UI thread wherever it is, maybe inside its X lock, and
+            // the forms' finalizers, which take that lock, kept the exit waiting 40 s or more.
+            f.BeginInvoke((Action)(() => Environment.Exit(0)));
         }
     }
 }

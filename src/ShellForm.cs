@@ -219,9 +219,9 @@ namespace TiantianMoyu
                 ContextMenuStrip = menu,
             };
             _tray.DoubleClick += (s, e) => ToggleBoss();
-            // OnFormClosing hides the icon. Without this, an Environment.Exit off the UI thread
-            // (the picker self-test) finalizes the icon, and under Mono that waits for X events
-            // that only the busy UI thread reads, so the process may not end.
+            // OnFormClosing hides the icon. Without this, an Environment.Exit (the self-tests end
+            // with one) finalizes the icon, and under Mono that waits for X events that only the
+            // UI thread reads, so the exit took 40 s or failed.
             GC.SuppressFinalize(_tray);
         }
 

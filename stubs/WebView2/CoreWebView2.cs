@@ -136,6 +136,8 @@ namespace Microsoft.Web.WebView2.Core
             try { Cdp?.Call("Browser.close").Wait(1000); } catch { }
             try { _wrapper.StandardInput.Close(); } catch { }
             try { if (!_wrapper.WaitForExit(3000)) _wrapper.Kill(); } catch { }
+            // At exit Mono stops every other thread; one still handling the closed connection could hang the exit.
+            try { Cdp?.Join(1000); } catch { }
         }
 
         // Splits a command line at blanks; double quotes group and are dropped.
@@ -197,13 +199,20 @@ namespace Microsoft.Web.WebView2.Core
         readonly ConcurrentDictionary<int, TaskCompletionSource<Dict>> _calls = new ConcurrentDictionary<int, TaskCompletionSource<Dict>>();
         readonly BlockingCollection<string> _out = new BlockingCollection<string>();
         internal readonly ConcurrentDictionary<string, Action<string, Dict>> Sessions = new ConcurrentDictionary<string, Action<string, Dict>>();
+        Thread[] _threads;
         int _id;
 
         internal void Connect(string url)
         {
             _ws.ConnectAsync(new Uri(url), CancellationToken.None).Wait();
-            new Thread(Read) { IsBackground = true, Name = "cdp-read" }.Start();
-            new Thread(Write) { IsBackground = true, Name = "cdp-write" }.Start();
+            _threads = new[] { new Thread(Read) { IsBackground = true, Name = "cdp-read" }, new Thread(Write) { IsBackground = true, Name = "cdp-write" } };
+            foreach (Thread t in _threads) t.Start();
+        }
+
+        // Waits for the reader and writer to end once the browser has gone.
+        internal void Join(int ms)
+        {
+            foreach (Thread t in _threads) t.Join(ms);
         }
 
         internal Task<Dict> Call(string method, Dict prm = null, string session = null)
