@@ -253,9 +253,8 @@ namespace TiantianMoyu
                 }
                 else if (_step == 3)
                 {
-                    string r = await Dbg(wv);
-                    _s1 = r;
-                    _out.Append("after snd " + r + "\n");
+                    _s1 = await Dbg(wv);
+                    _out.Append("after snd " + _s1 + "\n");
                     Shot("btnproof-01-sound.png");
                     Next(250);
                     _busy = false;
@@ -290,9 +289,8 @@ namespace TiantianMoyu
                 }
                 else
                 {
-                    string r = await Dbg(wv);
-                    _s2 = r;
-                    _out.Append("after mus " + r + "\n");
+                    _s2 = await Dbg(wv);
+                    _out.Append("after mus " + _s2 + "\n");
                     _out.Append("pickRequests=" + Program.PickRequests + "\n");
                     Shot("btnproof-02-music.png");
                     // Hit targets are read only from the initial snapshot.

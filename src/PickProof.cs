@@ -73,7 +73,7 @@ namespace TiantianMoyu
             else
             {
                 visible = Native.IsWindowVisible(found);
-                foreground = (IntPtr)Native.GetForegroundWindow() == found;
+                foreground = Native.GetForegroundWindow() == found;
 
                 // GUARD: the picker must be ON the primary display, not stuck on a
                 // secondary monitor the user can't reach.
