@@ -13,15 +13,15 @@ namespace TiantianMoyu
         public static bool Playing;
         public static int Volume = 75;
 
-        static string File_ = "";   // www/music 里的文件名
+        static string _file = "";   // www/music 里的文件名
         static string MusicDir { get { return Path.Combine(Path.Combine(BaseDir, "www"), "music"); } }
         static string CfgPath { get { return Path.Combine(BaseDir, "music.cfg"); } }
 
         static void SetTrack(string name)
         {
-            File_ = name ?? "";
-            Title = File_.Length > 0 ? Path.GetFileNameWithoutExtension(File_) : "";
-            TrackUrl = File_.Length > 0 ? "https://ttmy.local/music/" + Uri.EscapeDataString(File_) : "";
+            _file = name ?? "";
+            Title = _file.Length > 0 ? Path.GetFileNameWithoutExtension(_file) : "";
+            TrackUrl = _file.Length > 0 ? "https://ttmy.local/music/" + Uri.EscapeDataString(_file) : "";
         }
 
         // 复制进 www/music（旧的那首删掉），立刻播放
@@ -48,7 +48,7 @@ namespace TiantianMoyu
 
         public static void Remove()
         {
-            try { if (File_.Length > 0) File.Delete(Path.Combine(MusicDir, File_)); }
+            try { if (_file.Length > 0) File.Delete(Path.Combine(MusicDir, _file)); }
             catch (Exception ex) { Program.Log("music remove FAILED: " + ex.Message); }
             SetTrack("");
             Playing = false;
@@ -59,7 +59,7 @@ namespace TiantianMoyu
         {
             try
             {
-                File.WriteAllText(CfgPath, "file=" + File_ + "\nplaying=" + (Playing ? "1" : "0") + "\nvolume=" + Volume + "\n",
+                File.WriteAllText(CfgPath, "file=" + _file + "\nplaying=" + (Playing ? "1" : "0") + "\nvolume=" + Volume + "\n",
                     new UTF8Encoding(false));
             }
             catch (Exception ex) { Program.Log("music.cfg save FAILED: " + ex.Message); }

@@ -97,10 +97,10 @@ internal static class MusicProof {
         await w.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, ms);
       // also a desktop snapshot so the proof can see the music button on the nav bar
       try {
-        Rectangle sz = Screen.PrimaryScreen.Bounds;
-        using (Bitmap bmp = new Bitmap(sz.Width, sz.Height))
+        Rectangle b = Screen.PrimaryScreen.Bounds;
+        using (Bitmap bmp = new Bitmap(b.Width, b.Height))
         using (Graphics g = Graphics.FromImage(bmp)) {
-          g.CopyFromScreen(sz.Left, sz.Top, 0, 0, bmp.Size);
+          g.CopyFromScreen(b.Left, b.Top, 0, 0, bmp.Size);
           bmp.Save(Path.Combine(dir, "music-desktop.png"), System.Drawing.Imaging.ImageFormat.Png);
         }
         _out.Append("shot music-desktop.png\n");

@@ -111,7 +111,7 @@ namespace TiantianMoyu
                     //W is the render-area width; the stone button sits at
                     //x=W-171, y=33.
                     _W=Int(Val(_s0,"W"));
-                    ShellForm mf2=MainForm(); Point sp=(mf2==null)?Point.Empty:mf2.WebToScreen(_W-171,33);
+                    ShellForm mf=MainForm(); Point sp=(mf==null)?Point.Empty:mf.WebToScreen(_W-171,33);
                     _out.Append("screen stone="+sp.X+","+sp.Y+"\n");
                     _out.Append("fg "+ShellForm.HitDiag(sp.X,sp.Y)+"\n");
                     _probe=new Form(); _probe.StartPosition=FormStartPosition.Manual;
