@@ -5,7 +5,7 @@ using System.Threading;
 using TiantianMoyu;
 using Xunit;
 
-// One test a job of shared/jobs.md, each starting the program as its users do and reading what it shows and writes.
+// One test for each use of the program, each starting it as its users do and reading what it shows and writes.
 [Collection("app")]
 public class Jobs
 {

@@ -3,7 +3,7 @@ using System.Linq;
 using TiantianMoyu;
 using Xunit;
 
-// The rules the jobs rest on: the offline licence and the music settings.
+// The rules the program rests on: the offline licence and the music settings.
 
 public class LicenseTests
 {
