@@ -50,7 +50,7 @@ namespace TiantianMoyu
                     mi.Invoke(f, null);   // returns after the picker WM_CLOSE
                     lock (_out) _out.Append("picker closed after WM_CLOSE\n");
                 }
-                catch (Exception ex) { _out.Append("picker ERROR " + ex.Message + "\n"); }
+                catch (Exception ex) { lock (_out) _out.Append("picker ERROR " + ex.Message + "\n"); }
             }));
         }
 
