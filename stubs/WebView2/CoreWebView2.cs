@@ -337,7 +337,7 @@ namespace Microsoft.Web.WebView2.Core
             await Task.WhenAll(Call("Page.enable"), Call("Runtime.enable"), Call("Runtime.addBinding", Json.P("name", Binding)),
                 Call("Page.addScriptToEvaluateOnNewDocument", Json.P("source", Bridge)),
                 Call("Emulation.setFocusEmulationEnabled", Json.P("enabled", true)),
-                Call("Page.startScreencast", Json.P("format", "jpeg", "quality", 85))).ConfigureAwait(false);
+                Call("Page.startScreencast", Json.P("format", "jpeg", "quality", 85, "everyNthFrame", 2))).ConfigureAwait(false);
         }
 
         internal void Close()
@@ -466,8 +466,8 @@ namespace Microsoft.Web.WebView2.Core
                     Post(() => WebMessageReceived?.Invoke(this, msg));
                     break;
                 case "Page.screencastFrame":
-                    Send("Page.screencastFrameAck", Json.P("sessionId", p["sessionId"]));
-                    _view.OnFrame(Convert.FromBase64String(Json.S(p, "data")));
+                    // Acked once painted, so chromium sends frames no faster than the UI draws them.
+                    _view.OnFrame(Convert.FromBase64String(Json.S(p, "data")), () => Send("Page.screencastFrameAck", Json.P("sessionId", p["sessionId"])));
                     break;
                 case "Runtime.exceptionThrown":
                     var ex = Json.D(p, "exceptionDetails");

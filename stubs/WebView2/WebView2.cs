@@ -17,6 +17,7 @@ namespace Microsoft.Web.WebView2.WinForms
         Task _init;
         Uri _source;
         byte[] _jpeg;          // latest frame, not yet decoded
+        Action _ack;           // acks of the frames received since the last paint
         int _paintQueued;
         Bitmap _frame;
 
@@ -67,9 +68,9 @@ namespace Microsoft.Web.WebView2.WinForms
         }
 
         // A screencast frame (reader thread): keep the newest, paint once the UI gets to it.
-        internal void OnFrame(byte[] jpeg)
+        internal void OnFrame(byte[] jpeg, Action ack)
         {
-            _jpeg = jpeg;
+            lock (this) { _jpeg = jpeg; _ack += ack; }
             if (Interlocked.Exchange(ref _paintQueued, 1) != 0) return;
             try
             {
@@ -87,7 +88,9 @@ namespace Microsoft.Web.WebView2.WinForms
         protected override void OnPaint(PaintEventArgs e)
         {
             Interlocked.Exchange(ref _paintQueued, 0);
-            byte[] j = Interlocked.Exchange(ref _jpeg, null);
+            byte[] j;
+            Action ack;
+            lock (this) { j = _jpeg; _jpeg = null; ack = _ack; _ack = null; }
             if (j != null)
             {
                 try
@@ -103,6 +106,7 @@ namespace Microsoft.Web.WebView2.WinForms
                 catch (ArgumentException) { }
             }
             if (_frame != null) e.Graphics.DrawImage(_frame, 0, 0, _frame.Width, _frame.Height);
+            if (ack != null) ack();
             base.OnPaint(e);
         }
 
